@@ -1,0 +1,11 @@
+namespace ContextDeck.Core;
+
+public record AppMapping(string Executable, string DisplayName, string DeckId, bool Remember = true);
+
+public record MatchingSettings(bool Enabled, List<AppMapping> Mappings);
+
+public record DetectedApp(string Executable, string DisplayName, string DeckId, bool Matched, string Source);
+
+public record DiscoveryResult(List<DesktopSnapshot> Apps, string? Warning = null);
+
+public record MatchingState(bool Enabled, int CatalogVersion, AppMapping[] Mappings, DetectedApp[] Apps, string[] RecommendedDeckIds, bool Scanned, string? ScanWarning);
