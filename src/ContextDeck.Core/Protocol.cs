@@ -8,6 +8,8 @@ namespace ContextDeck.Core;
 
 public record PairingCode(int Version, string Host, int Port, string Id, string Key, string Name, long Expires);
 
+public record DeviceCredential(string Id, string Key, string DeviceId, string Name);
+
 public sealed class PairingManager(ICredentialStore store, TimeProvider? clock = null)
 {
     private readonly TimeProvider clock = clock ?? TimeProvider.System;

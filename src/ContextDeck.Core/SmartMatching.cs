@@ -4,6 +4,8 @@ public record AppMapping(string Executable, string DisplayName, string DeckId, b
 
 public record MatchingSettings(bool Enabled, List<AppMapping> Mappings);
 
+public record AppMatch(bool Matched, string Source, string? AppId, string DisplayName, string? Family, string DeckId, bool Verified, string? SuggestedDeckId = null, Dictionary<string, ActionOverride>? Overrides = null);
+
 public record DetectedApp(string Executable, string DisplayName, string DeckId, bool Matched, string Source);
 
 public record DiscoveryResult(List<DesktopSnapshot> Apps, string? Warning = null);

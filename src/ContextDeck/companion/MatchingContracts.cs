@@ -48,7 +48,7 @@ public sealed class SmartMatching
             this.settings = loaded with { Mappings = mappings };
         }
         catch (Exception exception) when (
-            exception is IOException or UnauthorizedAccessException or JsonException or ArgumentException)
+            exception is IOException or InvalidDataException or UnauthorizedAccessException or JsonException or ArgumentException)
         {
             warning = "Saved app mappings could not be read. Built-in matching is still available.";
         }
@@ -81,18 +81,21 @@ public sealed class SmartMatching
 
     private void Save(MatchingSettings next)
     {
-        if (path is not null)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-            var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            try
-            {
-                File.WriteAllText(temp, JsonSerializer.Serialize(next, Wire.Json));
-                File.Move(temp, path, overwrite: true);
-            }
-            finally { if (File.Exists(temp)) File.Delete(temp); }
-        }
+        if (path is not null) Write(path, next);
         settings = next;
+    }
+
+    /// <summary>Writes a value as JSON through a temporary file, so a reader never sees half of it.</summary>
+    public static void Write(string path, object next)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try
+        {
+            File.WriteAllText(temp, JsonSerializer.Serialize(next, Wire.Json));
+            File.Move(temp, path, overwrite: true);
+        }
+        finally { if (File.Exists(temp)) File.Delete(temp); }
     }
 
     public void Set(AppMapping mapping)
