@@ -27,7 +27,7 @@ public static partial class Catalog
 
     public static Deck Find(string id) => Decks.Find(d => d.Id == CanonicalId(id));
 
-    public static Deck Resolve(string exe) => Find(AppCatalog.Apps.FirstOrDefault(a => a.Executables.Contains(exe, StringComparer.OrdinalIgnoreCase))?.DeckId ?? "universal");
+    public static Deck Resolve(string exe) => Find(AppCatalog.Find(exe)?.DeckId ?? "universal");
 
     public static List<Deck> Expand(List<Deck> definitions)
     {
