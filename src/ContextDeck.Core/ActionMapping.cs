@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace ContextDeck.Core;
 
 /// <summary>
-/// A shortcut override from an ActionMapping.Extension supplementary JSON.
+/// A shortcut override from the supplementary app mapping (apps.json).
 /// </summary>
 public record ActionOverride(
     string? Shortcut = null,
@@ -12,7 +12,7 @@ public record ActionOverride(
 );
 
 /// <summary>
-/// An app family from an ActionMapping.Extension supplementary mapping.
+/// An app family from the supplementary app mapping (apps.json).
 /// </summary>
 public record AppFamily(
     string Id,
@@ -22,7 +22,7 @@ public record AppFamily(
 );
 
 /// <summary>
-/// An app entry from an ActionMapping.Extension supplementary mapping.
+/// An app entry from the supplementary app mapping (apps.json).
 /// </summary>
 public record AppEntry(
     string Id,
