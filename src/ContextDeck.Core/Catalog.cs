@@ -14,7 +14,7 @@ public static partial class Catalog
     static List<Deck> Load()
     {
         using var stream = typeof(Catalog).Assembly.GetManifestResourceStream("ContextDeck.Core.catalog.json")!;
-        var definitions = System.Text.Json.JsonSerializer.Deserialize<List<Deck>>(stream, Wire.Json)!;
+        var definitions = JsonSerializer.Deserialize<List<Deck>>(stream, Wire.Json)!;
         return Expand(definitions);
     }
 
