@@ -206,12 +206,12 @@ public sealed class SmartMatching
             var result = await discovery.Scan(cancellation);
             lock (gate)
             {
-                var scanned = result.Apps.Where(a => ValidExecutable(a.Executable) && AppCatalog.IsUserFacing(a.Executable))
+                var apps = result.Apps.Where(a => ValidExecutable(a.Executable) && AppCatalog.IsUserFacing(a.Executable))
                     .DistinctBy(a => a.Executable, StringComparer.OrdinalIgnoreCase).ToList();
-                installed = scanned.OrderByDescending(a => Resolve(a, true).Matched)
+                installed = apps.OrderByDescending(a => Resolve(a, true).Matched)
                     .ThenBy(a => a.AppName).Take(40).ToList();
-                this.scanned = true;
-                warning = result.Warning ?? (scanned.Count > 40
+                scanned = true;
+                warning = result.Warning ?? (apps.Count > 40
                     ? "Showing up to 40 apps, with compatible apps first. Other apps can be mapped when opened."
                     : null);
             }
